@@ -9,7 +9,7 @@ public sealed class Connection : IClientConnection
 {
     private readonly WebSocket _socket;
     private readonly ServerLoop _loop;
-    private readonly Channel<byte[]> _outbound = Channel.CreateUnbounded<byte[]>();
+    private readonly Channel<byte[]> _outbound = System.Threading.Channels.Channel.CreateUnbounded<byte[]>();
     public int PlayerId { get; }
 
     public Connection(int playerId, WebSocket socket, ServerLoop loop)

@@ -18,7 +18,7 @@ public sealed class RoomOutputSink : IRoomOutput
 
     public void Broadcast(NetMessage message)
     {
-        var bytes = FrameCodec.Encode(new Frame(Channel.Message, message.Opcode, message.Payload));
+        var bytes = FrameCodec.Encode(new Frame(Channel.Game, message.Opcode, message.Payload));
         foreach (var pid in _players)
             _sessions.GetConnection(pid)?.Send(bytes);
     }
@@ -26,6 +26,6 @@ public sealed class RoomOutputSink : IRoomOutput
     public void SendTo(int playerId, NetMessage message)
     {
         var conn = _sessions.GetConnection(playerId);
-        conn?.Send(FrameCodec.Encode(new Frame(Channel.Message, message.Opcode, message.Payload)));
+        conn?.Send(FrameCodec.Encode(new Frame(Channel.Game, message.Opcode, message.Payload)));
     }
 }

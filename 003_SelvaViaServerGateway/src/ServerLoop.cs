@@ -83,7 +83,7 @@ public sealed class ServerLoop
         {
             // Room-channel frames are held back until after this tick's rooms are created, so
             // frames from players just matched reach their new room.
-            if (cmd is FrameCommand fc && fc.Frame.Channel == Channel.Room)
+            if (cmd is FrameCommand fc && fc.Frame.Channel == Channel.Game)
             {
                 frames.Add(fc);
             }
@@ -204,15 +204,15 @@ public sealed class ServerLoop
     }
 
     /// <summary>
-    /// Framework 信道帧分派：Ping、匹配请求、游戏列表/随机匹配与 Lobby 入口。
+    /// Framework 信道帧分派：Heartbeat、匹配请求、游戏列表/随机匹配与 Lobby 入口。
     /// </summary>
     private void HandleFramework(int pid, Frame frame)
     {
         switch ((FrameworkOpcode)frame.Opcode)
         {
-            case FrameworkOpcode.Ping:
-                // Ping is answered by echoing the payload back unchanged.
-                SendFramework(pid, FrameworkOpcode.Ping, frame.Payload);
+            case FrameworkOpcode.Heartbeat:
+                // Heartbeat is answered by echoing the payload back unchanged.
+                SendFramework(pid, FrameworkOpcode.Heartbeat, frame.Payload);
                 break;
             case FrameworkOpcode.MatchRequest:
             {

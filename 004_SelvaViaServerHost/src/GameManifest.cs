@@ -10,17 +10,17 @@ namespace SelvaVia.Server.Host {
     /// </summary>
     public sealed class GameManifest
     {
-        public string GameId { get; set; }
-        public int Version { get; set; }
-        public string ServerAssembly { get; set; }
-        public string ServerEntryType { get; set; }
-        public int MinFrameworkVersion { get; set; }
-        public int PlayerCount { get; set; }
-        public int TickRateHz { get; set; }
+        [JsonPropertyName("game_id")] public string GameId { get; set; }
+        [JsonPropertyName("version")] public int Version { get; set; }
+        [JsonPropertyName("assembly")] public string ServerAssembly { get; set; }
+        [JsonPropertyName("entry_type")] public string ServerEntryType { get; set; }
+        [JsonPropertyName("min_framework_version")] public int MinFrameworkVersion { get; set; }
+        [JsonPropertyName("max_players")] public int PlayerCount { get; set; }
+        [JsonPropertyName("tick_rate_hz")] public int TickRateHz { get; set; }
 
         public static GameManifest Parse(string json)
         {
-            // Case-insensitive so "gameId" in the file binds to GameId.
+            // Names come from GameJsonWriter.WriteServer (e.g. "game_id" binds to GameId); case-insensitive.
             var options = new JsonSerializerOptions { PropertyNameCaseInsensitive = true };
             GameManifest m;
             try
@@ -36,9 +36,9 @@ namespace SelvaVia.Server.Host {
                 throw new InvalidDataException("game.json: 无法解析", e);
             }
             if (m == null) throw new InvalidDataException("game.json: 内容为空");
-            if (string.IsNullOrEmpty(m.GameId)) throw new InvalidDataException("game.json: 缺少 gameId");
-            if (string.IsNullOrEmpty(m.ServerEntryType)) throw new InvalidDataException("game.json: 缺少 serverEntryType");
-            if (string.IsNullOrEmpty(m.ServerAssembly)) throw new InvalidDataException("game.json: 缺少 serverAssembly");
+            if (string.IsNullOrEmpty(m.GameId)) throw new InvalidDataException("game.json: 缺少 game_id");
+            if (string.IsNullOrEmpty(m.ServerEntryType)) throw new InvalidDataException("game.json: 缺少 entry_type");
+            if (string.IsNullOrEmpty(m.ServerAssembly)) throw new InvalidDataException("game.json: 缺少 assembly");
             // PlayerCount, TickRateHz and MinFrameworkVersion are not checked here; a missing
             // field stays 0.
             if (m.Version <= 0) throw new InvalidDataException("game.json: version 必须为正");

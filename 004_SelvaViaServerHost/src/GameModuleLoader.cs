@@ -85,7 +85,7 @@ namespace SelvaVia.Server.Host {
             // 读取包内 files.txt，直接用自身的 Digest() 验签。
             FilesManifest m = FilesManifest.Parse(File.ReadAllText(manifestPath));
             // The signature covers the parsed manifest's digest, not the raw file bytes.
-            byte[] expectDigest = m.Digest();
+            string expectDigest = m.Digest();
             byte[] actual = File.ReadAllBytes(sigPath);
             if (!ManifestSigner.Verify(expectDigest, actual, _publicKeyPem))
                 throw new InvalidOperationException("签名验证失败，拒绝加载: " + moduleDir);

@@ -60,9 +60,9 @@ public static class Program
         }
 
         var host = new GameServerHost();
-        await host.StartAsync(gamesRoot, tickMs: tickMs, matchTimeoutTicks: matchTimeoutTicks,
-            port: port, lanDiscovery: lan, devToken: devToken,
-            advertiseWsUrl: advertiseWs, advertiseCdnUrl: advertiseCdn,
+        await host.StartAsync(gamesRoot, tickIntervalMs: tickMs, matchTimeoutTicks: matchTimeoutTicks,
+            listenPort: port, bindAllInterfaces: lan, devDiscoveryToken: devToken,
+            advertiseGatewayUrl: advertiseWs, advertiseResourceBaseUrl: advertiseCdn,
             authSecret: authSecret, authDbPath: authDbPath);
 
         Console.WriteLine("SelvaVia Gateway smoke server started.");
