@@ -39,6 +39,13 @@ namespace SelvaVia.Framework
         }
     }
 
+    /// <summary>游戏结束房间时交给框架的结果，随 RoomEnd 帧发给房间内玩家。</summary>
+    public sealed class RoomEndResult
+    {
+        public int WinnerPlayerId;
+        public byte[] ResultBlob;
+    }
+
     /// <summary>纯逻辑的一步结果：新状态 + 该步产生的事件序列。</summary>
     public readonly struct StepResult<TState, TEvent>
     {

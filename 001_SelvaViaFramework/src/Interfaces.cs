@@ -31,6 +31,7 @@ namespace SelvaVia.Framework
         void Broadcast(NetMessage message);
         void SendTo(int playerId, NetMessage message);
         void EndRoom();
+        void EndRoom(RoomEndResult result);
     }
 
     /// <summary>游戏逻辑在服务器侧被驱动的入口。</summary>

@@ -28,6 +28,7 @@ public sealed class ServerLoop
 
     /// <summary>已建房的 roomId → 房间内真人 pid 列表（AI 不在中）。未结束即活跃。</summary>
     private readonly Dictionary<string, List<int>> _roomPlayers = new();
+    private readonly Dictionary<string, Room> _rooms = new();
     /// <summary>Lobby 大厅已加入玩家。键是 playerId，一人一个固定角色。</summary>
     private readonly Dictionary<int, LobbyPlayerMsg> _lobbyPlayers = new();
     /// <summary>gameId@version → playerCount 缓存（建房/校验玩家数）。</summary>
@@ -559,6 +560,7 @@ public sealed class ServerLoop
         // Registered only after the players are told, so the end handling below can notify the
         // same list.
         _roomPlayers[roomId] = realPids;
+        _rooms[roomId] = room;
         if (!room.IsActive)
         {
             // A room that is already inactive once created is ended at once, so its players are
@@ -575,9 +577,11 @@ public sealed class ServerLoop
         }
         // Removing the entry first means a second end report for the same room does nothing.
         _roomPlayers.Remove(roomId);
+        _rooms.Remove(roomId, out Room? room);
 
-        // The winner id is always 0 and the result blob is empty here.
-        byte[] end = new RoomEndMsg { WinnerPlayerId = 0, ResultBlob = Array.Empty<byte>() }.Encode();
+        // The game's result when it ended the room with one; otherwise winner 0 and an empty blob.
+        RoomEndResult? result = room?.Result;
+        byte[] end = new RoomEndMsg { WinnerPlayerId = result?.WinnerPlayerId ?? 0, ResultBlob = result?.ResultBlob ?? Array.Empty<byte>() }.Encode();
         for (int i = 0; i < pids.Count; i++)
         {
             int pid = pids[i];

@@ -23,6 +23,8 @@ namespace SelvaVia.Server.Host {
         public string RoomId { get; }
         public bool IsActive { get; private set; }
         public bool FaultedOut { get; private set; }
+        /// <summary>The game's result from EndRoom(result); null after a fault or a plain EndRoom().</summary>
+        public RoomEndResult Result => FaultedOut ? null : _ctx.Result;
 
         public Room(string roomId, IGameServerRoom logic, ManualClock clock, RoomCtx ctx, ILogger logger)
         {

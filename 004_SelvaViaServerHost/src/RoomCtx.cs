@@ -15,6 +15,7 @@ namespace SelvaVia.Server.Host {
         public ITimer Timer { get; }
         public ILogger Logger { get; }
         public IStorage Storage { get; }
+        public RoomEndResult Result { get; private set; }
 
         public RoomCtx(IRandom random, ITimer timer, ILogger logger, IStorage storage, IRoomOutput output, System.Action endRoom)
         {
@@ -37,5 +38,6 @@ namespace SelvaVia.Server.Host {
         /// callback.
         /// </summary>
         public void EndRoom() { _endRoom(); }
+        public void EndRoom(RoomEndResult result) { Result = result; _endRoom(); }
     }
 }
