@@ -30,8 +30,9 @@ namespace SelvaVia.Server.Host {
         /// </summary>
         public LoadedGameModule Load(string gamesRoot, string gameId, int version)
         {
-            // Example: gamesRoot "games", gameId "snake", version 3 gives "games/snake/3".
-            string dir = Path.Combine(gamesRoot, gameId, version.ToString());
+            // Example: gamesRoot "games", gameId "snake", version 3 gives "<cwd>/games/snake/3"; made absolute
+            // because the load context only loads assemblies from absolute paths.
+            string dir = Path.GetFullPath(Path.Combine(gamesRoot, gameId, version.ToString()));
             if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("游戏模块目录不存在: " + dir);
 
             // Verification runs before game.json is read or any DLL loaded, so no module code is

@@ -57,7 +57,8 @@ public class FighterTests
     [Fact]
     public void LonePlayerGetsAnAiSeatAfterTimeoutAndQueueErrors()
     {
-        ServerLoop loop = Wire.Loop(Wire.FighterRoot(1), matchTimeoutTicks: 3);
+        // A games root given relative to the working directory, as the runner takes it.
+        ServerLoop loop = Wire.Loop(Path.GetRelativePath(Environment.CurrentDirectory, Wire.FighterRoot(1)), matchTimeoutTicks: 3);
         Recorder a = Wire.Connect(loop, 1), b = Wire.Connect(loop, 2);
         Wire.Send(loop, 1, FrameworkOpcode.MatchRequest, Fighter.Encode());
         Wire.Send(loop, 1, FrameworkOpcode.MatchRequest, Fighter.Encode());
