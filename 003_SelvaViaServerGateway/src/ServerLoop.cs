@@ -28,6 +28,7 @@ public sealed class ServerLoop
 
     /// <summary>已建房的 roomId → 房间内真人 pid 列表（AI 不在中）。未结束即活跃。</summary>
     private readonly Dictionary<string, List<int>> _roomPlayers = new();
+    /// <summary>已建房的 roomId → 房间，结束时从中取游戏给出的结果。</summary>
     private readonly Dictionary<string, Room> _rooms = new();
     /// <summary>Lobby 大厅已加入玩家。键是 playerId，一人一个固定角色。</summary>
     private readonly Dictionary<int, LobbyPlayerMsg> _lobbyPlayers = new();

@@ -41,7 +41,7 @@ public class GatewayTests
     }
 
     [Fact]
-    public void RandomMatchWithNoGamePublishedIsAnError()
+    public void RandomMatchAssignsAPublishedGameAndQueuesOrErrsWhenNone()
     {
         ServerLoop loop = Wire.Loop(Wire.TempDir());
         Recorder a = Wire.Connect(loop, 1);
@@ -50,6 +50,17 @@ public class GatewayTests
         ErrorMsg err = ErrorMsg.Decode(Assert.Single(a.Of(FrameworkOpcode.Error)));
         Assert.Equal((1, "no minigame available"), (err.Code, err.Message));
         Assert.Empty(a.Of(FrameworkOpcode.MatchAssigned));
+
+        loop = Wire.Loop(Wire.FighterRoot(1));
+        Recorder[] players = { Wire.Connect(loop, 1), Wire.Connect(loop, 2) };
+        foreach (Recorder p in players) Wire.Send(loop, p.PlayerId, FrameworkOpcode.RandomMatchRequest, Array.Empty<byte>());
+        loop.DrainAndTick(0.1f);
+        foreach (Recorder p in players)
+        {
+            MatchAssignedMsg assigned = MatchAssignedMsg.Decode(Assert.Single(p.Of(FrameworkOpcode.MatchAssigned)));
+            Assert.Equal(("fighter3d", 1), (assigned.GameId, assigned.Version));
+            Assert.Single(p.Of(FrameworkOpcode.MatchFound));
+        }
     }
 
     private static async Task<HttpStatusCode> WsStatus(GameServerHost host, string query)
