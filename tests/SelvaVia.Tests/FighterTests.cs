@@ -137,7 +137,8 @@ public class FighterTests
         Assert.Equal(-1, Tick(late, 0.01f).State.WinnerSeat);
         Assert.Equal(1, Tick(late).State.WinnerSeat);
         late.Fighters[0].Health = 50;
-        Assert.Equal((FighterPhase.Ended, FighterLogic.DrawSeat), (Tick(late).State.Phase, Tick(late).State.WinnerSeat));
+        FighterState draw = Tick(late).State;
+        Assert.Equal((FighterPhase.Ended, FighterLogic.DrawSeat), (draw.Phase, draw.WinnerSeat));
     }
 
     [Fact]
@@ -160,7 +161,8 @@ public class FighterTests
         Assert.Equal((FighterLogic.ArenaHalfWidth, -FighterLogic.ArenaHalfWidth), (s.Fighters[0].X, s.Fighters[1].X));
 
         byte[] bytes = Logic.Encode(s);
-        Assert.Equal(bytes, Logic.Encode(Logic.Decode(bytes)));
-        Assert.Equal((s.TimeLeft, s.Fighters[1].LastFrame), (Logic.Decode(bytes).TimeLeft, Logic.Decode(bytes).Fighters[1].LastFrame));
+        FighterState back = Logic.Decode(bytes);
+        Assert.Equal(bytes, Logic.Encode(back));
+        Assert.Equal((s.TimeLeft, s.Fighters[1].LastFrame), (back.TimeLeft, back.Fighters[1].LastFrame));
     }
 }
