@@ -14,8 +14,7 @@ public class PublishTests
     private static string Publish(RSA key, params string[] assets)
     {
         string src = Wire.TempDir(), outRoot = Wire.TempDir();
-        foreach (string dll in new[] { "Fighter3D.Server.dll", "Fighter3D.Core.dll" })
-            File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(src, dll));
+        Wire.CopyFighterDlls(src);
         File.WriteAllText(Path.Combine(src, "Fighter3D.Client.dll"), "client stand-in");
         File.WriteAllText(Path.Combine(src, "ui.unity3d"), "bundle bytes");
         GameSpec spec = Wire.FighterSpec();

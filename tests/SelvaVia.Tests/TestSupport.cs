@@ -59,6 +59,13 @@ public static class Wire
         CoreDll = "Fighter3D.Core.dll", ClientDll = "Fighter3D.Client.dll", ClientEntryType = "Fighter3D.Client.FighterClient",
     };
 
+    /// <summary>Copies the built Fighter3D.Server.dll and Fighter3D.Core.dll into dir.</summary>
+    public static void CopyFighterDlls(string dir)
+    {
+        foreach (string dll in new[] { "Fighter3D.Server.dll", "Fighter3D.Core.dll" })
+            File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(dir, dll));
+    }
+
     /// <summary>A games root holding fighter3d at the given versions, laid out by hand from the build output.</summary>
     public static string FighterRoot(params int[] versions)
     {
@@ -67,8 +74,7 @@ public static class Wire
         {
             string dir = Path.Combine(root, "fighter3d", v.ToString());
             Directory.CreateDirectory(dir);
-            foreach (string dll in new[] { "Fighter3D.Server.dll", "Fighter3D.Core.dll" })
-                File.Copy(Path.Combine(AppContext.BaseDirectory, dll), Path.Combine(dir, dll));
+            CopyFighterDlls(dir);
             File.WriteAllText(Path.Combine(dir, "game.json"), GameJsonWriter.WriteServer(FighterSpec(v)));
         }
         return root;
