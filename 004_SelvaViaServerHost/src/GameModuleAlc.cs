@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
 using System.Runtime.Loader;
@@ -18,11 +19,14 @@ namespace SelvaVia.Server.Host {
     internal sealed class GameModuleAlc : AssemblyLoadContext
     {
         private readonly string _moduleDir;
+        /// <summary>验签时签名清单列出的文件名；null 表示未验签，目录内文件都可加载。</summary>
+        private readonly ICollection<string> _listed;
 
-        public GameModuleAlc(string name, string moduleDir)
+        public GameModuleAlc(string name, string moduleDir, ICollection<string> listed = null)
             : base(name, isCollectible: true)
         {
             _moduleDir = moduleDir;
+            _listed = listed;
         }
 
         protected override Assembly Load(AssemblyName assemblyName)
@@ -43,8 +47,9 @@ namespace SelvaVia.Server.Host {
 
             // 其余依赖（Logic *.dll、游戏自带件）从模块目录解析
             string f = Path.Combine(_moduleDir, assemblyName.Name + ".dll");
-            // Returning null when the file is absent lets normal resolution fail with a load error
-            // instead of a silent substitute.
+            // Returning null when the file is absent, or not in the signed list, lets normal resolution
+            // fail with a load error instead of a silent substitute.
+            if (_listed != null && !_listed.Contains(assemblyName.Name + ".dll")) return null;
             return File.Exists(f) ? LoadFromAssemblyPath(f) : null;
         }
 

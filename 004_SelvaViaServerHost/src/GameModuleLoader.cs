@@ -36,8 +36,8 @@ namespace SelvaVia.Server.Host {
             if (!Directory.Exists(dir)) throw new DirectoryNotFoundException("游戏模块目录不存在: " + dir);
 
             // Verification runs before game.json is read or any DLL loaded, so no module code is
-            // touched until the file list checks out.
-            if (_publicKeyPem != null) VerifySignature(dir);
+            // touched until the file list checks out; only files it lists are loaded afterwards.
+            FilesManifest signed = _publicKeyPem != null ? VerifySignature(dir) : null;
 
             GameManifest m = GameManifest.Load(Path.Combine(dir, "game.json"));
             // The directory path must agree with the manifest, so a package copied under the wrong
@@ -50,9 +50,11 @@ namespace SelvaVia.Server.Host {
 
             string serverDll = Path.Combine(dir, m.ServerAssembly);
             if (!File.Exists(serverDll)) throw new FileNotFoundException("服务端入口 DLL 不存在: " + serverDll);
+            if (signed != null && !signed.Entries.ContainsKey(m.ServerAssembly))
+                throw new InvalidOperationException("入口 DLL 未列入签名清单，拒绝加载: " + m.ServerAssembly);
 
             // One context per load; the name "gameId@version" matches the registry key.
-            var alc = new GameModuleAlc($"{gameId}@{version}", dir);
+            var alc = new GameModuleAlc($"{gameId}@{version}", dir, signed?.Entries.Keys);
             try
             {
                 Assembly asm = alc.LoadEntry(serverDll);
@@ -76,7 +78,7 @@ namespace SelvaVia.Server.Host {
             }
         }
 
-        private void VerifySignature(string moduleDir)
+        private FilesManifest VerifySignature(string moduleDir)
         {
             string manifestPath = Path.Combine(moduleDir, "files.txt");
             string sigPath = Path.Combine(moduleDir, "files.txt.sig");
@@ -95,10 +97,11 @@ namespace SelvaVia.Server.Host {
             foreach (var kv in m.Entries)
             {
                 string file = Path.Combine(moduleDir, kv.Key);
-                // Only files listed in files.txt are checked; extra files in the folder are not.
+                // Only files listed in files.txt are checked; extra files in the folder are never loaded.
                 if (!File.Exists(file) || Md5Util.OfFile(file) != kv.Value.Md5)
                     throw new InvalidOperationException("文件 md5 不符或缺失，拒绝加载: " + kv.Key);
             }
+            return m;
         }
     }
 }

@@ -43,10 +43,13 @@ namespace SelvaVia.Server.Host {
                 entry = new Entry { Module = m, RefCount = 0, Superseded = false };
                 _entries[key] = entry;
 
-                // 新版本入场 → 标记该游戏的老版本为"被取代"，等它们的房间打完
-                foreach (var kv in _entries)
+                // 新版本入场 → 标记该游戏的老版本为"被取代"，等它们的房间打完；已无房间的老版本立即卸载
+                foreach (var kv in new List<KeyValuePair<string, Entry>>(_entries))
                     if (kv.Value.Module.GameId == gameId && kv.Value.Module.Version < version)
+                    {
                         kv.Value.Superseded = true;
+                        if (kv.Value.RefCount <= 0) { _entries.Remove(kv.Key); kv.Value.Module.Unload(); }
+                    }
             }
 
             // The count rises even for a freshly loaded entry, so a new entry never sits at zero.

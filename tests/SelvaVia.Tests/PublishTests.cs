@@ -1,3 +1,4 @@
+using System.Runtime.Loader;
 using System.Security.Cryptography;
 using SelvaVia.Framework;
 using SelvaVia.Framework.Protocol;
@@ -82,6 +83,18 @@ public class PublishTests
         string unsigned = Publish(key);
         File.Delete(Path.Combine(unsigned, "server", "games", "fighter3d", "1", "files.txt.sig"));
         Assert.False(Matched(unsigned, pub));
+
+        // A DLL in the folder that the signed files.txt does not list is loaded neither as the entry nor as a dependency.
+        foreach (string unlisted in new[] { "Fighter3D.Server.dll", "Fighter3D.Core.dll" })
+        {
+            string root = Publish(key), dir = Path.Combine(root, "server", "games", "fighter3d", "1");
+            FilesManifest fm = FilesManifest.Parse(File.ReadAllText(Path.Combine(dir, "files.txt")));
+            fm.Entries.Remove(unlisted);
+            File.WriteAllText(Path.Combine(dir, "files.txt"), fm.Render());
+            File.WriteAllBytes(Path.Combine(dir, "files.txt.sig"), ManifestSigner.Sign(fm.Digest(), key.ExportPkcs8PrivateKeyPem()));
+            Matched(root, pub);
+            Assert.DoesNotContain(AssemblyLoadContext.All.SelectMany(c => c.Assemblies), a => a.Location == Path.Combine(dir, unlisted));
+        }
     }
 
     [Fact]
@@ -107,7 +120,7 @@ public class PublishTests
     [Fact]
     public void NewVersionLoadsBesideOldAndOldUnloadsWithItsLastRoom()
     {
-        var registry = new GameModuleRegistry(new GameModuleLoader(), Wire.FighterRoot(1, 2));
+        var registry = new GameModuleRegistry(new GameModuleLoader(), Wire.FighterRoot(1, 2, 3));
         var host = new RoomHost(registry, new ConsoleLogger("[test]"));
         var players = new[] { new PlayerInfo { PlayerId = 1 }, new PlayerInfo { PlayerId = 2 } };
         var sink = new RoomOutputSink("x", Array.Empty<int>(), new SessionManager());
@@ -120,5 +133,11 @@ public class PublishTests
         Assert.False(registry.IsLoaded("fighter3d", 1));
         Assert.True(next.IsActive && registry.IsLoaded("fighter3d", 2));
         Assert.Equal(1, registry.RefCount("fighter3d", 2));
+
+        // A version left with no rooms unloads as soon as a newer one loads.
+        Assert.Equal(new[] { "new" }, host.TickAll(30f));
+        Assert.True(registry.IsLoaded("fighter3d", 2));
+        host.CreateRoom("v3", "fighter3d", 3, new RoomConfig { Seed = 3 }, players, sink);
+        Assert.False(registry.IsLoaded("fighter3d", 2));
     }
 }
