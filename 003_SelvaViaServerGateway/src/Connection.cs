@@ -11,6 +11,8 @@ public sealed class Connection : IClientConnection
     private readonly ServerLoop _loop;
     private readonly Channel<byte[]> _outbound = System.Threading.Channels.Channel.CreateUnbounded<byte[]>();
     public int PlayerId { get; }
+    /// <summary>一条消息（含全部分片）的最大字节数；超出即以 MessageTooBig 关闭连接。</summary>
+    public const int MaxMessageBytes = 1 << 20;
 
     public Connection(int playerId, WebSocket socket, ServerLoop loop)
     {
@@ -46,8 +48,14 @@ public sealed class Connection : IClientConnection
                 do
                 {
                     r = await _socket.ReceiveAsync(new ArraySegment<byte>(buf), ct).ConfigureAwait(false);
-                    if (r.MessageType == WebSocketMessageType.Close) return;   // 关闭握手完成即返回
+                    if (r.MessageType == WebSocketMessageType.Close) return;   // 收到关闭帧即返回，由宿主回关闭帧完成握手
                     ms.Write(buf, 0, r.Count);
+                    if (ms.Length > MaxMessageBytes)
+                    {
+                        // 只发关闭帧不等回应，不再累积该消息
+                        await _socket.CloseOutputAsync(WebSocketCloseStatus.MessageTooBig, "message too big", ct).ConfigureAwait(false);
+                        return;
+                    }
                 } while (!r.EndOfMessage);
 
                 Frame frame;

@@ -87,7 +87,7 @@ public sealed class GameServerHost
                 finally
                 {
                     // ⚠ 关键：任务取消或意外异常都会进 finally，DisconnectCommand 必做
-                    if (sock.State == WebSocketState.Open)
+                    if (sock.State is WebSocketState.Open or WebSocketState.CloseReceived)
                         try { await sock.CloseAsync(WebSocketCloseStatus.NormalClosure, "server stopping", CancellationToken.None); }
                         catch { }
                     _loop.Submit(new DisconnectCommand { PlayerId = pid, Connection = conn });
@@ -97,7 +97,9 @@ public sealed class GameServerHost
             else await next();
         });
 
-        await app.StartAsync();
+        // 启动失败（如端口被占）在此释放，StopAsync 够不到它们
+        try { await app.StartAsync(); }
+        catch { await app.DisposeAsync(); _accounts?.Dispose(); _accounts = null; throw; }
         _app = app;
 
         // ⚠ 取第一个地址，绝不假定只监听 loopback（端口可能是 0）

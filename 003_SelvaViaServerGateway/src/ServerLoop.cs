@@ -191,7 +191,9 @@ public sealed class ServerLoop
     {
         if (frame.Channel == Channel.Framework)
         {
-            HandleFramework(pid, frame);
+            // A truncated or malformed payload drops only that frame; the loop goes on for all rooms.
+            try { HandleFramework(pid, frame); }
+            catch (FormatException) { }
         }
         else
         {

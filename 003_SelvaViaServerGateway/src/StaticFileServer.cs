@@ -61,7 +61,9 @@ public sealed class StaticFileServer
         };
         app.UseStaticFiles(options);
 
-        await app.StartAsync();
+        // A failed start (e.g. the port is taken) disposes the app here, as StopAsync cannot reach it.
+        try { await app.StartAsync(); }
+        catch { await app.DisposeAsync(); throw; }
         _app = app;
         // The first address Kestrel reports becomes the base URL; with port 0 this is the port
         // actually bound.

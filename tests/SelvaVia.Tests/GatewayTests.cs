@@ -41,6 +41,40 @@ public class GatewayTests
     }
 
     [Fact]
+    public void TruncatedFrameworkPayloadsAreDroppedAndTheLoopGoesOn()
+    {
+        ServerLoop loop = Wire.Loop(Wire.FighterRoot(1));
+        Recorder a = Wire.Connect(loop, 1);
+        Wire.Send(loop, 1, FrameworkOpcode.LobbyJoin, new LobbyJoinMsg { Name = "Ann", Figure = 2 }.Encode());
+        foreach (FrameworkOpcode op in new[] { FrameworkOpcode.MatchRequest, FrameworkOpcode.LobbyJoin, FrameworkOpcode.LobbyMove })
+            Wire.Send(loop, 1, op, new byte[] { 5, (byte)'f' });
+        Wire.Send(loop, 1, FrameworkOpcode.Heartbeat, new byte[] { 9 });
+        loop.DrainAndTick(0.1f);
+        Assert.Equal(new byte[] { 9 }, Assert.Single(a.Of(FrameworkOpcode.Heartbeat)));
+        Assert.Equal("Ann", Assert.Single(LobbyStateMsg.Decode(Assert.Single(a.Of(FrameworkOpcode.LobbyState))).Players).Name);
+        Assert.Empty(a.Of(FrameworkOpcode.LobbyMove));
+    }
+
+    [Fact]
+    public async Task OverlongMessageClosesTheConnectionWithMessageTooBig()
+    {
+        var host = new GameServerHost();
+        await host.StartAsync(Wire.TempDir(), 10);
+        try
+        {
+            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            using var ws = new ClientWebSocket();
+            await ws.ConnectAsync(new Uri(host.WsBaseUrl + "/ws?pid=1"), cts.Token);
+            byte[] chunk = new byte[Connection.MaxMessageBytes / 16];
+            for (int i = 0; i < 16; i++) await ws.SendAsync(chunk, WebSocketMessageType.Binary, false, cts.Token);
+            await ws.SendAsync(new byte[1], WebSocketMessageType.Binary, false, cts.Token);
+            WebSocketReceiveResult r = await ws.ReceiveAsync(new byte[1024], cts.Token);
+            Assert.Equal((WebSocketMessageType.Close, WebSocketCloseStatus.MessageTooBig), (r.MessageType, r.CloseStatus));
+        }
+        finally { await host.StopAsync(); }
+    }
+
+    [Fact]
     public void RandomMatchAssignsAPublishedGameAndQueuesOrErrsWhenNone()
     {
         ServerLoop loop = Wire.Loop(Wire.TempDir());
