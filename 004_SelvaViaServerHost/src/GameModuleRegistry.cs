@@ -44,7 +44,7 @@ namespace SelvaVia.Server.Host {
                 _entries[key] = entry;
 
                 // 新版本入场 → 标记该游戏的老版本为"被取代"，等它们的房间打完；已无房间的老版本立即卸载
-                foreach (var kv in new List<KeyValuePair<string, Entry>>(_entries))
+                foreach (var kv in _entries)
                     if (kv.Value.Module.GameId == gameId && kv.Value.Module.Version < version)
                     {
                         kv.Value.Superseded = true;
