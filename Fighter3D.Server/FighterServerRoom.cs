@@ -89,7 +89,7 @@ namespace Fighter3D.Server
             // Seats outside 0..1, such as the draw value 2 or a negative, map to player id 0, so
             // only a seated winner gets a real id.
             var winnerPlayer = _state.WinnerSeat >= 0 && _state.WinnerSeat < 2 ? _playerOfSeat[_state.WinnerSeat] : 0;
-            var reason = _state.WinnerSeat == 2 ? "Fighter3D draw" : $"Fighter3D winner seat {_state.WinnerSeat}";
+            var reason = _state.WinnerSeat == FighterLogic.DrawSeat ? "Fighter3D draw" : $"Fighter3D winner seat {_state.WinnerSeat}";
             _ctx.EndRoom(new RoomEndResult
             {
                 WinnerPlayerId = winnerPlayer,

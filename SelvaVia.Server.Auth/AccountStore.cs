@@ -72,7 +72,7 @@ namespace SelvaVia.Server.Auth
                 {
                     cmd.ExecuteNonQuery();
                 }
-                catch (SqliteException ex) when (ex.SqliteErrorCode == 19) // SQLITE_CONSTRAINT
+                catch (SqliteException ex) when (ex.SqliteErrorCode == SQLitePCL.raw.SQLITE_CONSTRAINT)
                 {
                     throw new DuplicateUsernameException(username);
                 }

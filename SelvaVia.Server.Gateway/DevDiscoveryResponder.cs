@@ -16,12 +16,12 @@ public sealed class DevDiscoveryResponder
 
     public DevDiscoveryResponder(string serverName, string gatewayUrl,
                                  string resourceBaseUrl, string token,
-                                 int listenPort = 48923)
+                                 int listenPort = DevDiscovery.Port)
     {
         if (string.IsNullOrEmpty(token)) throw new ArgumentException("token cannot be empty", nameof(token));
         _token    = token;
         _template = new DevDiscoveryReply
-            { ProtoVersion = 1, ServerName = serverName ?? "dev-server",
+            { ProtoVersion = DevDiscovery.ProtoVersion, ServerName = serverName ?? "dev-server",
               GatewayUrl = gatewayUrl ?? "", ResourceBaseUrl = resourceBaseUrl ?? "", Token = token };
         _udp = new UdpClient(AddressFamily.InterNetwork);
         _udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true); // ⚠ 关键：同机两实例都能绑定
@@ -46,7 +46,7 @@ public sealed class DevDiscoveryResponder
             catch (ObjectDisposedException) { return; }
             catch (SocketException)         { return; }
             if (!DevDiscoveryCodec.TryDecodeQuery(result.Buffer, out var q)) continue;
-            if (q.ProtoVersion != 1) continue;
+            if (q.ProtoVersion != DevDiscovery.ProtoVersion) continue;
             if (!string.Equals(q.Token, _token, StringComparison.Ordinal)) continue;
             var reply = _template;
             reply.Nonce = q.Nonce;

@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
+using SelvaVia.Framework.Protocol;
 using SelvaVia.Server.Auth;
 using SelvaVia.Server.Host;
 
@@ -36,7 +37,7 @@ public sealed class GameServerHost
                                  string? devDiscoveryToken = null,
                                  string? advertiseGatewayUrl   = null,
                                  string? advertiseResourceBaseUrl = null,
-                                 int devDiscoveryPort      = 48923,
+                                 int devDiscoveryPort      = DevDiscovery.Port,
                                  byte[]? authSecret        = null,
                                  string? authDbPath        = null)
     {

@@ -44,9 +44,9 @@ namespace SelvaVia.Server.Host {
             // version folder is refused.
             if (m.GameId != gameId || m.Version != version)
                 throw new InvalidDataException($"game.json 与目录不符: 期望 {gameId} v{version}, 实际 {m.GameId} v{m.Version}");
-            // The current framework version is fixed at 1; any module asking for more is refused.
-            if (m.MinFrameworkVersion > 1)
-                throw new InvalidOperationException($"小游戏要求最小框架版本 {m.MinFrameworkVersion}，当前框架 {1}，请更新框架后重试");
+            // A module asking for a newer framework than FrameworkInfo.Version is refused.
+            if (m.MinFrameworkVersion > FrameworkInfo.Version)
+                throw new InvalidOperationException($"小游戏要求最小框架版本 {m.MinFrameworkVersion}，当前框架 {FrameworkInfo.Version}，请更新框架后重试");
 
             string serverDll = Path.Combine(dir, m.ServerAssembly);
             if (!File.Exists(serverDll)) throw new FileNotFoundException("服务端入口 DLL 不存在: " + serverDll);
