@@ -64,8 +64,7 @@ namespace Fighter3D.Server
         public void OnTick(float deltaTime)
         {
             if (_ended) return;
-            var result = _logic.Step(_state, FighterInput.Tick(deltaTime), _ctx.Random);
-            _state = result.State;
+            _state = _logic.Step(_state, FighterInput.Tick(deltaTime), _ctx.Random).State;
             // The snapshot goes out before the room is ended, so clients receive the final state.
             Broadcast();
             if (_state.Phase == FighterPhase.Ended) EndRoomOnce();

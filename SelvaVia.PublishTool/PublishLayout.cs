@@ -65,10 +65,9 @@ public sealed class PublishLayout
         // The client game.json is written but not listed in the client manifest.
         File.WriteAllText(Path.Combine(clientDir, "game.json"), GameJsonWriter.WriteClient(spec));
 
-        var rendered = clientFm.Render();
-        File.WriteAllText(Path.Combine(clientDir, "files.txt"), rendered);
-        var sig = ManifestSigner.Sign(clientFm.Digest(), privateKeyPem);
-        File.WriteAllBytes(Path.Combine(clientDir, "files.txt.sig"), sig);
+        File.WriteAllText(Path.Combine(clientDir, "files.txt"), clientFm.Render());
+        File.WriteAllBytes(Path.Combine(clientDir, "files.txt.sig"),
+            ManifestSigner.Sign(clientFm.Digest(), privateKeyPem));
     }
 
     private static void CopyTo(string srcDir, string srcName, string dstDir, string dstName)

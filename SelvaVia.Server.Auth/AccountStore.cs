@@ -27,10 +27,10 @@ namespace SelvaVia.Server.Auth
         public AccountStore(string dbPath)
         {
             // Accept either a bare file path or a full connection string.
-            var builder = dbPath.StartsWith("Data Source=", StringComparison.OrdinalIgnoreCase)
+            var connectionString = dbPath.StartsWith("Data Source=", StringComparison.OrdinalIgnoreCase)
                 ? dbPath
                 : "Data Source=" + dbPath;
-            _conn = new SqliteConnection(builder);
+            _conn = new SqliteConnection(connectionString);
             _conn.Open();
             // WAL lets readers proceed while a write is in progress on the same file.
             Exec("PRAGMA journal_mode=WAL;");

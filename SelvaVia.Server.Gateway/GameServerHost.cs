@@ -18,7 +18,7 @@ namespace SelvaVia.Server.Gateway;
 /// </summary>
 public sealed class GameServerHost
 {
-    private Microsoft.AspNetCore.Builder.WebApplication? _app;
+    private WebApplication?                              _app;
     private ServerLoop?                                  _loop;
     private CancellationTokenSource?                     _cts;
     private Task?                                        _loopTask;
@@ -56,7 +56,7 @@ public sealed class GameServerHost
             tokens    = new TokenService(authSecret);
             _accounts = new AccountStore(string.IsNullOrEmpty(authDbPath)
                                              ? "Data Source=accounts.db"   // 默认当前工作目录
-                                             : authDbPath!);
+                                             : authDbPath);
         }
         var app = builder.Build();
         app.UseWebSockets();
@@ -117,13 +117,13 @@ public sealed class GameServerHost
             {
                 // ⚠ 绑 Any 时探测回包不能写 127.0.0.1（真机连非本机端口）——回包里放可路由地址
                 advUrl = bindAllInterfaces
-                    ? $"ws://{LanIp.Resolve()}:{(new Uri(WsBaseUrl)).Port}/ws"
+                    ? $"ws://{LanIp.Resolve()}:{new Uri(WsBaseUrl).Port}/ws"
                     : WsBaseUrl + "/ws";
             }
             _discovery = new DevDiscoveryResponder(Environment.MachineName,
                                                    advUrl,
                                                    advertiseResourceBaseUrl ?? "",
-                                                   devDiscoveryToken!,
+                                                   devDiscoveryToken,
                                                    devDiscoveryPort);
             _discovery.Start();
         }

@@ -537,7 +537,6 @@ public sealed class ServerLoop
         }
 
         // 先绑 RoomId 再发 MatchFound，保证客户端收到 MatchFound 后发出的房间帧能路由到该房间。
-        var roomPlayers = new List<PlayerInfo>(infos);
         foreach (int pid in realPids)
         {
             Session? s = _sessions.Get(pid);
@@ -552,7 +551,7 @@ public sealed class ServerLoop
                 Version = match.Version,
                 SelfPlayerId = pid,
             };
-            foreach (PlayerInfo p in roomPlayers)
+            foreach (PlayerInfo p in infos)
             {
                 found.Players.Add(p);
             }

@@ -67,10 +67,9 @@ public sealed class StaticFileServer
         _app = app;
         // The first address Kestrel reports becomes the base URL; with port 0 this is the port
         // actually bound.
-        string addr = app.Services.GetRequiredService<IServer>().Features
+        HttpBaseUrl = app.Services.GetRequiredService<IServer>().Features
             .Get<IServerAddressesFeature>()!.Addresses.FirstOrDefault()
             ?? throw new InvalidOperationException("Kestrel 已启动但未注册任何监听地址");
-        HttpBaseUrl = addr;
     }
 
     public async Task StopAsync()

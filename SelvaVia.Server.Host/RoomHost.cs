@@ -54,7 +54,7 @@ namespace SelvaVia.Server.Host {
         /// 创建过程抛异常则同样回滚并重抛。
         /// </summary>
         public Room CreateRoom(string roomId, string gameId, int version, RoomConfig config,
-                               IReadOnlyList<SelvaVia.Framework.PlayerInfo> players, IRoomOutput output)
+                               IReadOnlyList<PlayerInfo> players, IRoomOutput output)
         {
             // Checked before Acquire so a duplicate ID never touches the module reference count.
             if (_rooms.ContainsKey(roomId)) throw new System.InvalidOperationException("房间 ID 已存在: " + roomId);
