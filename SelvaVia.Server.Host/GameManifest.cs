@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 namespace SelvaVia.Server.Host {
 
     /// <summary>
-    /// 游戏模块的 game.json（体系 §2.2）。
+    /// 游戏模块的 game.json。
     /// </summary>
     public sealed class GameManifest
     {

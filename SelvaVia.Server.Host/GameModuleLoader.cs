@@ -7,9 +7,9 @@ using SelvaVia.PublishTool;
 namespace SelvaVia.Server.Host {
 
     /// <summary>
-    /// 游戏模块加载器（体系 §2.3、F 步）。
+    /// 游戏模块加载器。
     ///
-    /// 配置公钥时，加载前先验签名清单（底线 1，体系 §5.1），通过后才在可回收上下文里加载游戏服务端
+    /// 配置公钥时，加载前先验签名清单，通过后才在可回收上下文里加载游戏服务端
     /// DLL 并实例化 IGameServerRoom。
     /// </summary>
     public sealed class GameModuleLoader
@@ -23,7 +23,7 @@ namespace SelvaVia.Server.Host {
 
         /// <summary>
         /// 加载 games/{gameId}/{version}/ 下的模块包：
-        /// 1) （可选）验签名清单 + md5（底线 1）；清单为包内 files.txt，签名为 files.txt.sig，
+        /// 1) （可选）验签名清单 + md5；清单为包内 files.txt，签名为 files.txt.sig，
         ///    由传入的 PublicKeyPem 验证。
         /// 2) 解析 game.json → 校验 gameId/version/入口类型。
         /// 3) 在新 GameModuleAlc 中加载服务端 DLL，实例化 IGameServerRoom。

@@ -4,8 +4,8 @@ using SelvaVia.Framework;
 namespace SelvaVia.Server.Host {
 
     /// <summary>
-    /// IStorage 的内存实现。进内核 baseline：暂存在内存里，进程生命周期内有效。
-    /// 本地持久化（File/LocalDB 桥）属后续运营版本，按设计文档 §圣经 B §I 进 Host，
+    /// IStorage 的内存实现：暂存在内存里，进程生命周期内有效。
+    /// 本地持久化（File/LocalDB 桥）属后续运营版本，进 Host，
     /// 不进内核。自有机密信道的 Key/Value 远端存取属远期，本实现只服务本地房间持续游戏。
     /// </summary>
     public sealed class InMemoryStorage : IStorage

@@ -3,7 +3,7 @@ using SelvaVia.Framework;
 namespace SelvaVia.Server.Host {
 
     /// <summary>
-    /// Host 服务端时钟实现。实现框架层 ITimer 契约（后台依赖 C 之二），不看 System.Threading，
+    /// Host 服务端时钟实现。实现框架层 ITimer 契约，不看 System.Threading，
     /// 由 Host 主循环在每个 tick 把真实时间推进给它（Advance）。
     ///
     /// 内核侧的 TickClock（SelvaVia.Framework/Core/Infrastructure）是确定性回放用的离散时钟，

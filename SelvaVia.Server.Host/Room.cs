@@ -4,7 +4,7 @@ using SelvaVia.Framework;
 namespace SelvaVia.Server.Host {
 
     /// <summary>
-    /// 服务端房间生命周期（体系 §7）。Host 主循环驱动：
+    /// 服务端房间生命周期。Host 主循环驱动：
     ///   Tick 调一次 OnTick 并推进逻辑帧；End 调 OnRoomEnd。
     /// CreateRoom → OnRoomStart(players) → 循环 OnMessage / OnTick → OnRoomEnd。
     /// </summary>

@@ -3,7 +3,7 @@ using SelvaVia.Framework;
 namespace SelvaVia.Server.Host {
 
     /// <summary>
-    /// IRoomCtx 的 Host 实现——服务端房间上下文（体系 §3.2）。
+    /// IRoomCtx 的 Host 实现——服务端房间上下文。
     /// 消息转发委托给 Host 注入的 IRoomOutput。
     /// </summary>
     public sealed class RoomCtx : IRoomCtx

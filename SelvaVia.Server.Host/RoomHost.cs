@@ -14,7 +14,7 @@ namespace SelvaVia.Server.Host {
     }
 
     /// <summary>
-    /// 房间宿主（体系 §7）：服务端唯一的房间状态所有者。
+    /// 房间宿主：服务端唯一的房间状态所有者。
     ///
     /// 本类不自行加锁，公开方法（CreateRoom / TickAll / DeliverTo）须由调用方串行调用；
     /// Room.Tick / Room.Deliver 同样不自加锁。
@@ -49,8 +49,8 @@ namespace SelvaVia.Server.Host {
         }
 
         /// <summary>
-        /// 创建并启动一场游戏：ctx 由 Host 装配（Framework 接口契约，体系 §3.2），
-        /// 故障隔离（体系 §11 底线 5）——OnRoomStart 失败则回滚 Registry 引用计数；
+        /// 创建并启动一场游戏：ctx 由 Host 装配（Framework 接口契约），
+        /// 故障隔离——OnRoomStart 失败则回滚 Registry 引用计数；
         /// 创建过程抛异常则同样回滚并重抛。
         /// </summary>
         public Room CreateRoom(string roomId, string gameId, int version, RoomConfig config,
@@ -59,7 +59,7 @@ namespace SelvaVia.Server.Host {
             // Checked before Acquire so a duplicate ID never touches the module reference count.
             if (_rooms.ContainsKey(roomId)) throw new System.InvalidOperationException("房间 ID 已存在: " + roomId);
 
-            // 引用计数先于房间创建登记，确保需要时 EndRoom 到来能正确释放（清理顺序，体系 §7.3）
+            // 引用计数先于房间创建登记，确保需要时 EndRoom 到来能正确释放（清理顺序）
             LoadedGameModule module = _registry.Acquire(gameId, version);
             try
             {
