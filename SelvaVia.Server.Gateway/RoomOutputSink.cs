@@ -4,7 +4,7 @@ using SelvaVia.Server.Host;
 
 namespace SelvaVia.Server.Gateway;
 
-/// <summary>TickReport 的广播/单播出口：按房间玩家列表查会话后编码下行帧。</summary>
+/// <summary>RoomCtx 的广播/单播出口：按房间玩家列表查会话后编码下行帧。</summary>
 public sealed class RoomOutputSink : IRoomOutput
 {
     private readonly string _roomId;

@@ -9,7 +9,7 @@ namespace SelvaVia.Server.Gateway;
 
 /// <summary>
 /// 服务端逻辑线程核心。封装"命令泵 → 会话 → 撮合 → 建房 → RoomHost.TickAll"。
-/// 网络 I/O 只把命令写进 MPSC 通道；RoomHost/RoomState 只在调用 DrainAndTick 的那一个线程上触达。
+/// 网络 I/O 只把命令写进 MPSC 通道；RoomHost/SessionManager 只在调用 DrainAndTick 的那一个线程上触达。
 /// </summary>
 public sealed class ServerLoop
 {
